@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Plong.Notification;
+using Plong.Sound;
+
+namespace Plong.Hosts
+{
+    static class ConfFileManager
+    {
+        private static String _hostsFileName;
+        private static FileSystemWatcher fsw;
+
+        static ConfFileManager()
+        {
+            _hostsFileName = "hosts.conf";
+        }
+
+        public static bool IsFilewartcherRunning
+        {
+            get
+            {
+                if (fsw == null) return false;
+                return fsw.EnableRaisingEvents;
+            }
+            set
+            {
+                if (value)
+                {
+                    // The watcher is created once and kept; setting true twice adds the handlers
+                    // twice, so each change is handled twice.
+                    if (fsw == null) fsw = new FileSystemWatcher(WorkingDirectory, _hostsFileName);
+                    fsw.Changed += Fsw_Changed;
+                    fsw.Created += Fsw_Changed;
+                    fsw.EnableRaisingEvents = true;
+                }
+                else
+                {
+                    // Setting false before any true finds no watcher.
+                    fsw.Changed -= Fsw_Changed;
+                    fsw.Created -= Fsw_Changed;
+                    fsw.EnableRaisingEvents = false;
+                }
+            }
+        }
+
+        private static void Fsw_Changed(object sender, FileSystemEventArgs e)
+        {
+            ThreadPool.QueueUserWorkItem(async chng => {
+                // Waits one second before reading, giving the writer time to finish; a reload run
+                // too early would read a partial or locked file.
+                Thread.Sleep(1000);
+                var l = await ReadHostsAsync();
+                OnFileChanged(l);
+
+                SoundPlay.Play(SoundPlay.Snd.Plong);
+                NotificationManager.Addmessage("Konfiguration geändert", "Das Konfigurations-File wurde geändet und neu eingelesen", LocalSettings.NotificationInfoSeconds);
+            });
+
+        }
+        public delegate void FileChangedDelegate(List<HostItem> a);
+        public static event FileChangedDelegate FileChanged;
+
+        private static void OnFileChanged(List<HostItem> a)
+        {
+            FileChanged?.Invoke(a);
+        }
+
+        public static string WorkingDirectory
+        {
+            get
+            {
+                return LocalSettings.WorkingDirectory;
+            }
+        }
+
+        public static string HostsFile
+        {
+            get
+            {
+                return Path.Combine(WorkingDirectory, _hostsFileName);
+            }
+        }
+
+        /// <summary>
+        /// Determine the text file encoding type
+        /// </summary>
+        /// <param name="path">File path</param>
+        /// <returns></returns>
+        public static Encoding findEncoding(string path)
+        {
+            var encoding = Encoding.Default;
+
+            // Detect byte order mark if any - otherwise assume default
+            using (var reader = new StreamReader(path, Encoding.Default, true))
+            {
+                // CurrentEncoding only reflects a byte order mark after the first read, so without
+                // Peek the default encoding would always be returned.
+                reader.Peek(); // you need this!
+                encoding = reader.CurrentEncoding;
+            }
+
+            return encoding;
+        }
+
+        public static List<HostItem> ReadHosts()
+        {
+            List<HostItem> l = new List<HostItem>();
+            String txt = ReadTextFile(HostsFile);
+            // Blank lines are dropped. Each line reads as "address[:port][;comment]", e.g.
+            // "host:8080;web" gives address "host", port 8080, comment "web".
+            String[] lines = txt.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var ll in lines)
+            {
+                try
+                {
+                    String[] lll = ll.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (String.IsNullOrWhiteSpace(lll[0])) { continue; }
+                    String[] p = lll[0].Split(new String[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                    var h = new HostItem(p[0], 0, "");
+                    // A port that is not a number or is above 32767 leaves the port at 0, which is
+                    // written back without a port.
+                    try { if (p.Length > 1) h.Port = Convert.ToInt16(p[1]); } catch (Exception) { }
+                    try { if (lll.Length > 1) h.Comment = lll[1]; } catch (Exception) { }
+                    if (!String.IsNullOrWhiteSpace(h.InputAddress))
+                    {
+                        h.LastChangeText = "GELADEN: ";
+                        l.Add(h);
+
+                    }
+                }
+                catch (Exception) { }
+            }
+            return l;
+        }
+
+        public static async Task<List<HostItem>> ReadHostsAsync()
+        {
+            return await Task.Run(() => ReadHosts());
+        }
+
+        private static String ReadTextFile(String file = null)
+        {
+            if (String.IsNullOrWhiteSpace(file)) file = HostsFile;
+            StreamReader reader;
+            String txt;
+            try
+            {
+                reader = new StreamReader(file, findEncoding(file));
+                txt = reader.ReadToEnd();
+                reader.Close();
+            }
+            catch (Exception) { return ""; }
+
+            return txt;
+        }
+
+        public static async Task WriteHostsAsync(IEnumerable<HostItem> hosts, String otherFile = null)
+        {
+            await Task.Run(() => {
+                // Starts as a single space, which WriteTextFile trims, so an empty host list
+                // writes an empty file.
+                String txt = " ";
+                var hostArray = hosts as HostItem[] ?? hosts.ToArray();
+                if (hostArray.Any())
+                {
+                    var hh = new List<String>();
+                    foreach (var h in hostArray)
+                    {
+                        String hs = h.InputAddress + ";" + h.Comment;
+                        if (h.Port > 0) hs = h.InputAddress + ":" + h.Port.ToString() + ";" + h.Comment;
+                        if (String.IsNullOrWhiteSpace(hs)) { continue; }
+                        // Drops exact duplicates of the address, port and comment line, keeping
+                        // the first.
+                        if (hh.Contains(hs)) { continue; }
+                        hh.Add(hs);
+                    }
+                    txt = String.Join(Environment.NewLine, hh);
+                }
+                WriteTextFile(txt, HostsFile);
+            });
+            await Task.Run(() => {
+                if (!String.IsNullOrWhiteSpace(otherFile))
+                {
+                    try
+                    {
+                        // The named copy is taken from the file just written, overwriting any
+                        // earlier copy of the same name; copy failures are ignored.
+                        File.Copy(HostsFile, Path.Combine(WorkingDirectory, otherFile + ".conf"), true);
+                    }
+                    catch (Exception) { }
+                }
+            });
+        }
+
+        private static void WriteTextFile(String s, String file = null, Encoding encoding = null, bool append = false)
+        {
+            // Watcher events are switched off while this process writes, so its own writes do not
+            // trigger a reload; they are switched back on even when the write fails.
+            if (fsw != null) fsw.EnableRaisingEvents = false;
+            try
+            {
+                if (String.IsNullOrWhiteSpace(file)) file = HostsFile;
+                if (encoding == null) encoding = UTF8Encoding.UTF8;
+                StreamWriter writer = new StreamWriter(file, append, encoding);
+                if (append) writer.WriteLine();
+                writer.Write(s.Trim());
+                writer.Close();
+            }
+            catch (Exception) { }
+            if (fsw != null) fsw.EnableRaisingEvents = true;
+        }
+
+        public static Dictionary<String, String> GetConfs()
+        {
+            Dictionary<string, string> d = new Dictionary<string, string>();
+            string[] l = Directory.GetFiles(WorkingDirectory, "*.conf", SearchOption.TopDirectoryOnly);
+
+            foreach (String f in l)
+            {
+                // The active list file is not offered as a named configuration. Names come from
+                // distinct file names, so Add never meets a duplicate key.
+                if (Path.GetFileName(f) != _hostsFileName)
+                {
+                    d.Add(Path.GetFileNameWithoutExtension(f), f);
+                }
+            }
+            return d;
+        }
+
+        public static void LoadHostsFile(String f,bool append = false)
+        {
+            String txt = ReadTextFile(f);
+            WriteTextFile(txt,HostsFile,null,append);
+            // A write made here raises no watcher event, so the reload, sound and notice are
+            // triggered directly; Fsw_Changed ignores both arguments.
+            Fsw_Changed(null, null);
+        }
+        public static void AddHost(String s)
+        {
+            if (String.IsNullOrWhiteSpace(s)) return;
+            AddHosts(new String[] { s });
+        }
+
+        public static void AddHosts(IEnumerable<String> array)
+        {
+            if (array == null) return;
+
+            var l = new List<String>(array);
+
+            bool append = true;
+            // Walks backwards so RemoveAt does not shift entries not yet visited. Any "clear"
+            // entry, in any letter case, turns the append into an overwrite with the remaining
+            // entries.
+            for (int i = l.Count - 1; i >= 0; i--)
+            {
+                if (String.IsNullOrWhiteSpace(l[i]))
+                {
+                    l.RemoveAt(i);
+                    continue;
+                }
+                if (l[i].ToLower() == "clear")
+                {
+                    append = false;
+                    l.RemoveAt(i);
+                }
+            }
+            // Nothing to add and no "clear" means the file stays untouched; "clear" alone rewrites
+            // the file as empty.
+            if (l.Count == 0 && append) return;
+            // With append, WriteTextFile trims this leading newline, but its own WriteLine keeps
+            // the new entries off the last existing line.
+            String s = Environment.NewLine+String.Join(Environment.NewLine, l.ToArray());
+            WriteTextFile(s, HostsFile, null, append);
+            // The watcher is paused during the write, so the reload and notice are triggered
+            // directly here.
+            Fsw_Changed(null, null);
+        }
+    }
+}
