@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using Plong.Annotations;
+using JetBrains.Annotations;
 
 namespace Plong
 {

@@ -12,7 +12,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Plong.Annotations;
+using JetBrains.Annotations;
 using Plong.Graph;
 using Plong.Notification;
 using Plong.Sound;
@@ -30,7 +30,7 @@ namespace Plong.Hosts
     private Brush _isCheckingBrush = Brushes.LightGray;
     private int _port = 0;
     private object HostResultsLock = new object();
-    private BitmapBarGraph _bitmapBarGraph = new BitmapBarGraph(Lastresultscount);
+    private BitmapBarGraph _bitmapBarGraph = new BitmapBarGraph(Lastresultscount, 20);
     private readonly ObservableCollection<HostsResult> _lastResultCollection = new ObservableCollection<HostsResult>();
     private HostsResult preLastChangeResult = new HostsResult(IPStatus.Unknown, 0);
     private HostsResult LastChangeResult = new HostsResult(IPStatus.Unknown, 0);

@@ -1,4 +1,3 @@
-using Plong.Lib;
 using System;
 using System.ComponentModel;
 using System.Net.NetworkInformation;
