@@ -119,10 +119,9 @@ namespace Plong
                 try
                 {
                     HostsCollection.SortOrderType result;
-                    // Parsing is case-sensitive; a value that does not parse stores Description
-                    // but returns Ip for this call, so the next read returns Description.
+                    // Parsing is case-sensitive; a value that does not parse stores and returns Ip.
                     if (Enum.TryParse<HostsCollection.SortOrderType>(_ini["Ansicht"]["Sort"], out result)) return result;
-                    _ini["Ansicht"]["Sort"] = HostsCollection.SortOrderType.Description.ToString();
+                    _ini["Ansicht"]["Sort"] = HostsCollection.SortOrderType.Ip.ToString();
                     return HostsCollection.SortOrderType.Ip;
                 }
                 catch (Exception e)
@@ -201,8 +200,8 @@ namespace Plong
                 }
                 catch (Exception e)
                 {
-                    _ini["Ping"]["IntervalSeconds"] = 16.ToString();
-                    return 16;
+                    _ini["Ping"]["IntervalSeconds"] = 3.ToString();
+                    return 3;
                 }
 
             }
@@ -256,8 +255,8 @@ namespace Plong
                     if (result < 0)
                     {
                         _ini["Ping"]["Retrys"] = "4";
-                        // A negative value stores 4 but returns 600 for this one call.
-                        return 600;
+                        // A negative value stores and returns the default 4.
+                        return 4;
                     }
                     return result;
                 }

@@ -41,6 +41,7 @@ namespace Plong.Graph
             {
                 ;
             }
+            gfx.Dispose();
             // Trigger the property changed notification that will render our bitmap via the BitmapToImageSource procedure
             MyBitmap = bitmap;
         }
@@ -75,6 +76,8 @@ namespace Plong.Graph
             get { return _myBitmap; }
             set
             {
+                // The bitmap replaced, as on each Plot, is disposed to free its GDI handle.
+                if (_myBitmap != value) _myBitmap?.Dispose();
                 _myBitmap = value;
                 OnPropertyChanged();
                 // Each change to MyBitmap also rebuilds and announces the bound image.
@@ -100,18 +103,19 @@ namespace Plong.Graph
         public void Plot(System.Drawing.Color c)
         {
             var bitmap = new System.Drawing.Bitmap(_width, _height);
-            var gfx = System.Drawing.Graphics.FromImage(bitmap);
-            var pen = new System.Drawing.Pen(c);
-            pen.Width = 2;
-            gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
-            // Drawing the old picture at x = -1 shifts it one pixel left, so the leftmost column
-            // falls off.
-            gfx.DrawImage(_myBitmap, -1, 0);
-            // The 2-pixel pen is centred at _width - 2, so the bar stays inside the image. With a
-            // width of 100 it covers columns 97 to 99.
-            gfx.DrawLine(pen, _width - 2, _height, _width - 2, 0);
-            MyBitmap = bitmap;
-            gfx.Dispose();
+            using (var gfx = System.Drawing.Graphics.FromImage(bitmap))
+            using (var pen = new System.Drawing.Pen(c))
+            {
+                pen.Width = 2;
+                gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
+                // Drawing the old picture at x = -1 shifts it one pixel left, so the leftmost column
+                // falls off.
+                gfx.DrawImage(_myBitmap, -1, 0);
+                // The 2-pixel pen is centred at _width - 2, so the bar stays inside the image. With a
+                // width of 100 it covers columns 97 to 99.
+                gfx.DrawLine(pen, _width - 2, _height, _width - 2, 0);
+                MyBitmap = bitmap;
+            }
         }
 
         internal void Plot(System.Windows.Media.Color c)

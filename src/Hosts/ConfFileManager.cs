@@ -31,16 +31,19 @@ namespace Plong.Hosts
             {
                 if (value)
                 {
-                    // The watcher is created once and kept; setting true twice adds the handlers
-                    // twice, so each change is handled twice.
+                    // The watcher is created once and kept; the handlers are taken off first, so
+                    // setting true twice still handles each change once.
                     if (fsw == null) fsw = new FileSystemWatcher(WorkingDirectory, _hostsFileName);
+                    fsw.Changed -= Fsw_Changed;
+                    fsw.Created -= Fsw_Changed;
                     fsw.Changed += Fsw_Changed;
                     fsw.Created += Fsw_Changed;
                     fsw.EnableRaisingEvents = true;
                 }
                 else
                 {
-                    // Setting false before any true finds no watcher.
+                    // Setting false before any true finds no watcher and has nothing to stop.
+                    if (fsw == null) return;
                     fsw.Changed -= Fsw_Changed;
                     fsw.Created -= Fsw_Changed;
                     fsw.EnableRaisingEvents = false;
@@ -110,7 +113,8 @@ namespace Plong.Hosts
         public static List<HostItem> ReadHosts()
         {
             List<HostItem> l = new List<HostItem>();
-            String txt = ReadTextFile(HostsFile);
+            // A missing or unreadable hosts.conf reads as an empty list.
+            String txt = ReadTextFile(HostsFile) ?? "";
             // Blank lines are dropped. Each line reads as "address[:port][;comment]", e.g.
             // "host:8080;web" gives address "host", port 8080, comment "web".
             String[] lines = txt.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -122,9 +126,9 @@ namespace Plong.Hosts
                     if (String.IsNullOrWhiteSpace(lll[0])) { continue; }
                     String[] p = lll[0].Split(new String[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                     var h = new HostItem(p[0], 0, "");
-                    // A port that is not a number or is above 32767 leaves the port at 0, which is
+                    // A port that is not a number from 0 to 65535 leaves the port at 0, which is
                     // written back without a port.
-                    try { if (p.Length > 1) h.Port = Convert.ToInt16(p[1]); } catch (Exception) { }
+                    try { if (p.Length > 1) h.Port = Convert.ToUInt16(p[1]); } catch (Exception) { }
                     try { if (lll.Length > 1) h.Comment = lll[1]; } catch (Exception) { }
                     if (!String.IsNullOrWhiteSpace(h.InputAddress))
                     {
@@ -143,6 +147,10 @@ namespace Plong.Hosts
             return await Task.Run(() => ReadHosts());
         }
 
+        /// <summary>
+        /// Gives null when the file is missing or cannot be read, so callers can tell it from an
+        /// empty file.
+        /// </summary>
         private static String ReadTextFile(String file = null)
         {
             if (String.IsNullOrWhiteSpace(file)) file = HostsFile;
@@ -154,13 +162,14 @@ namespace Plong.Hosts
                 txt = reader.ReadToEnd();
                 reader.Close();
             }
-            catch (Exception) { return ""; }
+            catch (Exception) { return null; }
 
             return txt;
         }
 
         public static async Task WriteHostsAsync(IEnumerable<HostItem> hosts, String otherFile = null)
         {
+            bool written = false;
             await Task.Run(() => {
                 // Starts as a single space, which WriteTextFile trims, so an empty host list
                 // writes an empty file.
@@ -181,26 +190,33 @@ namespace Plong.Hosts
                     }
                     txt = String.Join(Environment.NewLine, hh);
                 }
-                WriteTextFile(txt, HostsFile);
+                written = WriteTextFile(txt, HostsFile);
             });
             await Task.Run(() => {
-                if (!String.IsNullOrWhiteSpace(otherFile))
+                if (written && !String.IsNullOrWhiteSpace(otherFile))
                 {
                     try
                     {
                         // The named copy is taken from the file just written, overwriting any
-                        // earlier copy of the same name; copy failures are ignored.
+                        // earlier copy of the same name; a failed copy is shown as a notice.
                         File.Copy(HostsFile, Path.Combine(WorkingDirectory, otherFile + ".conf"), true);
                     }
-                    catch (Exception) { }
+                    catch (Exception e)
+                    {
+                        NotificationManager.Addmessage("Fehler beim Speichern", e.Message, LocalSettings.NotificationInfoSeconds);
+                    }
                 }
             });
         }
 
-        private static void WriteTextFile(String s, String file = null, Encoding encoding = null, bool append = false)
+        /// <summary>
+        /// Gives false when the file could not be written; the failure is shown as a notice.
+        /// </summary>
+        private static bool WriteTextFile(String s, String file = null, Encoding encoding = null, bool append = false)
         {
             // Watcher events are switched off while this process writes, so its own writes do not
             // trigger a reload; they are switched back on even when the write fails.
+            bool written = true;
             if (fsw != null) fsw.EnableRaisingEvents = false;
             try
             {
@@ -211,8 +227,13 @@ namespace Plong.Hosts
                 writer.Write(s.Trim());
                 writer.Close();
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                written = false;
+                NotificationManager.Addmessage("Fehler beim Speichern", e.Message, LocalSettings.NotificationInfoSeconds);
+            }
             if (fsw != null) fsw.EnableRaisingEvents = true;
+            return written;
         }
 
         public static Dictionary<String, String> GetConfs()
@@ -235,10 +256,11 @@ namespace Plong.Hosts
         public static void LoadHostsFile(String f,bool append = false)
         {
             String txt = ReadTextFile(f);
-            WriteTextFile(txt,HostsFile,null,append);
+            // A file that cannot be read leaves hosts.conf as it is; the caller shows the error.
+            if (txt == null) throw new IOException("Die Datei " + f + " konnte nicht gelesen werden.");
             // A write made here raises no watcher event, so the reload, sound and notice are
-            // triggered directly; Fsw_Changed ignores both arguments.
-            Fsw_Changed(null, null);
+            // triggered directly once it succeeded; Fsw_Changed ignores both arguments.
+            if (WriteTextFile(txt,HostsFile,null,append)) Fsw_Changed(null, null);
         }
         public static void AddHost(String s)
         {
@@ -275,10 +297,9 @@ namespace Plong.Hosts
             // With append, WriteTextFile trims this leading newline, but its own WriteLine keeps
             // the new entries off the last existing line.
             String s = Environment.NewLine+String.Join(Environment.NewLine, l.ToArray());
-            WriteTextFile(s, HostsFile, null, append);
             // The watcher is paused during the write, so the reload and notice are triggered
-            // directly here.
-            Fsw_Changed(null, null);
+            // directly here once it succeeded.
+            if (WriteTextFile(s, HostsFile, null, append)) Fsw_Changed(null, null);
         }
     }
 }

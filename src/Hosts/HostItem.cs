@@ -140,8 +140,8 @@ namespace Plong.Hosts
           default:
 
             try {
-              // Numbers outside the Int16 range, such as 40000, throw and leave the port at 0.
-              Port = System.Convert.ToInt16(value);
+              // Numbers outside 0 to 65535, such as 70000, throw and leave the port at 0.
+              Port = System.Convert.ToUInt16(value);
             }
             catch (Exception) {
               Port = 0;
@@ -209,7 +209,7 @@ namespace Plong.Hosts
       get {
         try {
           if (Status == IPStatus.Unknown)
-            return _IpStatusString == null ? _IpStatusString : "Unbekannt";
+            return string.IsNullOrEmpty(_IpStatusString) ? "Unbekannt" : _IpStatusString;
 
           if (Status == IPStatus.BadOption)
             return _IpStatusString;
@@ -285,25 +285,32 @@ namespace Plong.Hosts
     {
       get {
         // Adds an Unknown placeholder when empty, so reading the last result never fails on an
-        // empty history.
-        if (LastResultCollection.Count == 0)
-          LastResultCollection.Add(new HostsResult(IPStatus.Unknown, 0));
+        // empty history. Reads and changes of the history hold HostResultsLock, because pinger
+        // threads add results while the window reads them.
+        lock (HostResultsLock)
+        {
+          if (LastResultCollection.Count == 0)
+            LastResultCollection.Add(new HostsResult(IPStatus.Unknown, 0));
 
-        return LastResultCollection[LastResultCollection.Count - 1];
+          return LastResultCollection[LastResultCollection.Count - 1];
+        }
       }
       set {
         // Trims the history before adding, so it holds at most Lastresultscount + 1 entries, 121
         // with the current value.
-        while (LastResultCollection.Count > Lastresultscount)
+        lock (HostResultsLock)
         {
-          LastResultCollection[0] = null;
-          LastResultCollection.RemoveAt(0);
+          while (LastResultCollection.Count > Lastresultscount)
+          {
+            LastResultCollection[0] = null;
+            LastResultCollection.RemoveAt(0);
+          }
         }
 
         try {
           if (ParentDispatcher == null)
           {
-            LastResultCollection.Add(value);
+            lock (HostResultsLock) LastResultCollection.Add(value);
             try {
               _bitmapBarGraph.Plot(value.StatusFgColor);
               OnPropertyChanged("MyBitmapImage");
@@ -319,7 +326,7 @@ namespace Plong.Hosts
             // and plot have run.
             ParentDispatcher.Invoke(() =>
            {
-             LastResultCollection.Add(value);
+             lock (HostResultsLock) LastResultCollection.Add(value);
              try {
                _bitmapBarGraph.Plot(value.StatusFgColor);
                OnPropertyChanged("MyBitmapImage");
@@ -483,12 +490,10 @@ namespace Plong.Hosts
       }
     }
 
-    private Brush _isCheckingBrush1;
-
     public Brush IsCheckingBrush
     {
-      get => _isCheckingBrush1;
-      private set => _isCheckingBrush1 = value;
+      get => _isCheckingBrush;
+      private set => _isCheckingBrush = value;
     }
 
     public string DnsHostHostName
