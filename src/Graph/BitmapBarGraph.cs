@@ -81,11 +81,11 @@ namespace Plong.Graph
                 _myBitmap = value;
                 OnPropertyChanged();
                 // Each change to MyBitmap also rebuilds and announces the bound image.
-                myBitmapImage = BitmapToImageSource(_myBitmap);
+                MyBitmapImage = BitmapToImageSource(_myBitmap);
             }
         }
 
-        public BitmapImage myBitmapImage
+        public BitmapImage MyBitmapImage
         {
             get { return _myBitmapImage; }
             set

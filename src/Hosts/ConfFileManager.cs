@@ -20,7 +20,7 @@ namespace Plong.Hosts
             _hostsFileName = "hosts.conf";
         }
 
-        public static bool IsFilewartcherRunning
+        public static bool IsFileWatcherRunning
         {
             get
             {

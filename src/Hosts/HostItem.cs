@@ -104,7 +104,7 @@ namespace Plong.Hosts
       }
     }
 
-    public uint IpUint => iPToUint(_ip);
+    public uint IpUint => IpToUint(_ip);
 
     public int Port
     {
@@ -190,13 +190,13 @@ namespace Plong.Hosts
     public string VisibleName
     {
       get {
-        // Reading DnsHostHostName here may start a name lookup.
+        // Reading DnsHostName here may start a name lookup.
         if (!string.IsNullOrWhiteSpace(Comment))
           return Comment;
         else if (InputAddress.Trim() != VisibleAddress)
           return InputAddress;
-        else if (!string.IsNullOrWhiteSpace(DnsHostHostName))
-          return DnsHostHostName;
+        else if (!string.IsNullOrWhiteSpace(DnsHostName))
+          return DnsHostName;
         else
           return InputAddress.Trim();
       }
@@ -241,7 +241,7 @@ namespace Plong.Hosts
         var labels = new List<string>();
         labels.Add(InputAddress);
         // Each label is added once, so an equal name, comment or address appears only once.
-        if (!string.IsNullOrWhiteSpace(DnsHostHostName) && !labels.Contains(DnsHostHostName)) labels.Add(DnsHostHostName);
+        if (!string.IsNullOrWhiteSpace(DnsHostName) && !labels.Contains(DnsHostName)) labels.Add(DnsHostName);
 
         if (Port != 0)
           labels.Add("Port: " + Port.ToString());
@@ -254,15 +254,15 @@ namespace Plong.Hosts
       }
     }
 
-    public static uint iPToUint(IPAddress ip)
+    public static uint IpToUint(IPAddress ip)
     {
       // A missing address maps to uint.MaxValue, so it sorts after every IPv4 address.
       if (ip == null) return uint.MaxValue;
 
-      var adressBytes = ip.GetAddressBytes();
+      var addressBytes = ip.GetAddressBytes();
 
-      Array.Reverse(adressBytes);
-      return BitConverter.ToUInt32(adressBytes, 0);
+      Array.Reverse(addressBytes);
+      return BitConverter.ToUInt32(addressBytes, 0);
     }
 
     public event PropertyChangedEventHandler PropertyChanged;
@@ -273,7 +273,7 @@ namespace Plong.Hosts
       PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
-    public BitmapImage MyBitmapImage => _bitmapBarGraph.myBitmapImage;
+    public BitmapImage MyBitmapImage => _bitmapBarGraph.MyBitmapImage;
 
     public IPStatus Status => LastResult.IpStatus;
 
@@ -496,7 +496,7 @@ namespace Plong.Hosts
       private set => _isCheckingBrush = value;
     }
 
-    public string DnsHostHostName
+    public string DnsHostName
     {
       get {
         if (!string.IsNullOrWhiteSpace(_dnsHostName))
@@ -520,7 +520,7 @@ namespace Plong.Hosts
         if (value == "-" && !string.IsNullOrWhiteSpace(_dnsHostName)) return;
 
         _dnsHostName = value;
-        OnPropertyChanged("DnsHostHostName");
+        OnPropertyChanged("DnsHostName");
         OnPropertyChanged("VisibleName");
       }
     }
@@ -532,7 +532,7 @@ namespace Plong.Hosts
        Thread.Sleep(50);
        try {
          var result = Dns.GetHostEntry(InputAddress);
-         DnsHostHostName = result.HostName.ToUpper().Replace(".CORP.EXAMPLE", "")
+         DnsHostName = result.HostName.ToUpper().Replace(".CORP.EXAMPLE", "")
          .Replace(".FRITZ.BOX", "");
 
          // The setter ignores blank names, so a blank result is marked "-" here to end repeated
@@ -540,7 +540,7 @@ namespace Plong.Hosts
          if (string.IsNullOrWhiteSpace(_dnsHostName))
          {
            _dnsHostName = "-";
-           OnPropertyChanged("DnsHostHostName");
+           OnPropertyChanged("DnsHostName");
          }
        }
        catch (Exception) {

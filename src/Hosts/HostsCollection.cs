@@ -94,7 +94,7 @@ namespace Plong.Hosts
         public void ReadHostsConf()
         {
             SetHosts(ConfFileManager.ReadHosts());
-            if (!ConfFileManager.IsFilewartcherRunning) ConfFileManager.IsFilewartcherRunning = true;
+            if (!ConfFileManager.IsFileWatcherRunning) ConfFileManager.IsFileWatcherRunning = true;
         }
 
         /// <summary>
