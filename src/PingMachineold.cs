@@ -20,7 +20,7 @@ namespace Plong
         {
              // The array size is read once, so a changed ThreadCount needs a restart; the Pinger
              // objects are created lazily.
-             p = new  Pinger[LocalSettings.PingThreadCount];
+             _pingers = new  Pinger[LocalSettings.PingThreadCount];
             _q = new ConcurrentQueue<HostItem>[3];
             for (int i = 0; i < _q.Length; i++)
             {
@@ -30,7 +30,7 @@ namespace Plong
 
 
         private static ConcurrentQueue<HostItem>[] _q;
-        private static Pinger[] p;
+        private static Pinger[] _pingers;
         private static bool _checksEnabled = true;
 
         public delegate void ScanResultOnEventDelegate(HostItem h);
@@ -57,11 +57,11 @@ namespace Plong
             // Pingers start one by one, 50 ms apart, up to about half the queue length plus one,
             // and starting stops as soon as the queues run empty.
             StartPingerThread = new Thread(()=>{
-                for (int i = 0; i < p.Length; i++)
+                for (int i = 0; i < _pingers.Length; i++)
                 {
                     if (i > QueueCount / 2) return;
-                    if (p[i] == null) p[i] = new Pinger();
-                    p[i].Start();
+                    if (_pingers[i] == null) _pingers[i] = new Pinger();
+                    _pingers[i].Start();
                     Thread.Sleep(50);
                     if (QueueIsEmpty)
                     {

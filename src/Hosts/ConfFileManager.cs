@@ -53,24 +53,24 @@ namespace Plong.Hosts
 
         private static void Fsw_Changed(object sender, FileSystemEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(async chng => {
+            ThreadPool.QueueUserWorkItem(async state => {
                 // Waits one second before reading, giving the writer time to finish; a reload run
                 // too early would read a partial or locked file.
                 Thread.Sleep(1000);
-                var l = await ReadHostsAsync();
-                OnFileChanged(l);
+                var hosts = await ReadHostsAsync();
+                OnFileChanged(hosts);
 
                 SoundPlay.Play(SoundPlay.Snd.Plong);
                 NotificationManager.Addmessage("Konfiguration geändert", "Das Konfigurations-File wurde geändet und neu eingelesen", LocalSettings.NotificationInfoSeconds);
             });
 
         }
-        public delegate void FileChangedDelegate(List<HostItem> a);
+        public delegate void FileChangedDelegate(List<HostItem> hosts);
         public static event FileChangedDelegate FileChanged;
 
-        private static void OnFileChanged(List<HostItem> a)
+        private static void OnFileChanged(List<HostItem> hosts)
         {
-            FileChanged?.Invoke(a);
+            FileChanged?.Invoke(hosts);
         }
 
         public static string WorkingDirectory
@@ -112,34 +112,34 @@ namespace Plong.Hosts
 
         public static List<HostItem> ReadHosts()
         {
-            List<HostItem> l = new List<HostItem>();
+            List<HostItem> hosts = new List<HostItem>();
             // A missing or unreadable hosts.conf reads as an empty list.
             String txt = ReadTextFile(HostsFile) ?? "";
             // Blank lines are dropped. Each line reads as "address[:port][;comment]", e.g.
             // "host:8080;web" gives address "host", port 8080, comment "web".
             String[] lines = txt.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var ll in lines)
+            foreach (var line in lines)
             {
                 try
                 {
-                    String[] lll = ll.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (String.IsNullOrWhiteSpace(lll[0])) { continue; }
-                    String[] p = lll[0].Split(new String[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
-                    var h = new HostItem(p[0], 0, "");
+                    String[] fields = line.Split(new String[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (String.IsNullOrWhiteSpace(fields[0])) { continue; }
+                    String[] addressPort = fields[0].Split(new String[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                    var h = new HostItem(addressPort[0], 0, "");
                     // A port that is not a number from 0 to 65535 leaves the port at 0, which is
                     // written back without a port.
-                    try { if (p.Length > 1) h.Port = Convert.ToUInt16(p[1]); } catch (Exception) { }
-                    try { if (lll.Length > 1) h.Comment = lll[1]; } catch (Exception) { }
+                    try { if (addressPort.Length > 1) h.Port = Convert.ToUInt16(addressPort[1]); } catch (Exception) { }
+                    try { if (fields.Length > 1) h.Comment = fields[1]; } catch (Exception) { }
                     if (!String.IsNullOrWhiteSpace(h.InputAddress))
                     {
                         h.LastChangeText = "GELADEN: ";
-                        l.Add(h);
+                        hosts.Add(h);
 
                     }
                 }
                 catch (Exception) { }
             }
-            return l;
+            return hosts;
         }
 
         public static async Task<List<HostItem>> ReadHostsAsync()
@@ -177,18 +177,18 @@ namespace Plong.Hosts
                 var hostArray = hosts as HostItem[] ?? hosts.ToArray();
                 if (hostArray.Any())
                 {
-                    var hh = new List<String>();
+                    var lines = new List<String>();
                     foreach (var h in hostArray)
                     {
-                        String hs = h.InputAddress + ";" + h.Comment;
-                        if (h.Port > 0) hs = h.InputAddress + ":" + h.Port.ToString() + ";" + h.Comment;
-                        if (String.IsNullOrWhiteSpace(hs)) { continue; }
+                        String line = h.InputAddress + ";" + h.Comment;
+                        if (h.Port > 0) line = h.InputAddress + ":" + h.Port.ToString() + ";" + h.Comment;
+                        if (String.IsNullOrWhiteSpace(line)) { continue; }
                         // Drops exact duplicates of the address, port and comment line, keeping
                         // the first.
-                        if (hh.Contains(hs)) { continue; }
-                        hh.Add(hs);
+                        if (lines.Contains(line)) { continue; }
+                        lines.Add(line);
                     }
-                    txt = String.Join(Environment.NewLine, hh);
+                    txt = String.Join(Environment.NewLine, lines);
                 }
                 written = WriteTextFile(txt, HostsFile);
             });
@@ -238,26 +238,26 @@ namespace Plong.Hosts
 
         public static Dictionary<String, String> GetConfs()
         {
-            Dictionary<string, string> d = new Dictionary<string, string>();
-            string[] l = Directory.GetFiles(WorkingDirectory, "*.conf", SearchOption.TopDirectoryOnly);
+            Dictionary<string, string> confs = new Dictionary<string, string>();
+            string[] files = Directory.GetFiles(WorkingDirectory, "*.conf", SearchOption.TopDirectoryOnly);
 
-            foreach (String f in l)
+            foreach (String file in files)
             {
                 // The active list file is not offered as a named configuration. Names come from
                 // distinct file names, so Add never meets a duplicate key.
-                if (Path.GetFileName(f) != _hostsFileName)
+                if (Path.GetFileName(file) != _hostsFileName)
                 {
-                    d.Add(Path.GetFileNameWithoutExtension(f), f);
+                    confs.Add(Path.GetFileNameWithoutExtension(file), file);
                 }
             }
-            return d;
+            return confs;
         }
 
-        public static void LoadHostsFile(String f,bool append = false)
+        public static void LoadHostsFile(String file,bool append = false)
         {
-            String txt = ReadTextFile(f);
+            String txt = ReadTextFile(file);
             // A file that cannot be read leaves hosts.conf as it is; the caller shows the error.
-            if (txt == null) throw new IOException("Die Datei " + f + " konnte nicht gelesen werden.");
+            if (txt == null) throw new IOException("Die Datei " + file + " konnte nicht gelesen werden.");
             // A write made here raises no watcher event, so the reload, sound and notice are
             // triggered directly once it succeeded; Fsw_Changed ignores both arguments.
             if (WriteTextFile(txt,HostsFile,null,append)) Fsw_Changed(null, null);
@@ -272,31 +272,31 @@ namespace Plong.Hosts
         {
             if (array == null) return;
 
-            var l = new List<String>(array);
+            var entries = new List<String>(array);
 
             bool append = true;
             // Walks backwards so RemoveAt does not shift entries not yet visited. Any "clear"
             // entry, in any letter case, turns the append into an overwrite with the remaining
             // entries.
-            for (int i = l.Count - 1; i >= 0; i--)
+            for (int i = entries.Count - 1; i >= 0; i--)
             {
-                if (String.IsNullOrWhiteSpace(l[i]))
+                if (String.IsNullOrWhiteSpace(entries[i]))
                 {
-                    l.RemoveAt(i);
+                    entries.RemoveAt(i);
                     continue;
                 }
-                if (l[i].ToLower() == "clear")
+                if (entries[i].ToLower() == "clear")
                 {
                     append = false;
-                    l.RemoveAt(i);
+                    entries.RemoveAt(i);
                 }
             }
             // Nothing to add and no "clear" means the file stays untouched; "clear" alone rewrites
             // the file as empty.
-            if (l.Count == 0 && append) return;
+            if (entries.Count == 0 && append) return;
             // With append, WriteTextFile trims this leading newline, but its own WriteLine keeps
             // the new entries off the last existing line.
-            String s = Environment.NewLine+String.Join(Environment.NewLine, l.ToArray());
+            String s = Environment.NewLine+String.Join(Environment.NewLine, entries.ToArray());
             // The watcher is paused during the write, so the reload and notice are triggered
             // directly here once it succeeded.
             if (WriteTextFile(s, HostsFile, null, append)) Fsw_Changed(null, null);

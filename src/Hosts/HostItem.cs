@@ -345,22 +345,22 @@ namespace Plong.Hosts
         // single result nothing is compared.
         if (LastResultCollection.Count > 1)
         {
-          HostsResult l = LastResultCollection[LastResultCollection.Count - 1];
-          HostsResult f = LastResultCollection[LastResultCollection.Count - 2];
+          HostsResult newest = LastResultCollection[LastResultCollection.Count - 1];
+          HostsResult previous = LastResultCollection[LastResultCollection.Count - 2];
 
-          if (l.IpStatus != f.IpStatus)
+          if (newest.IpStatus != previous.IpStatus)
           {
             // LastChangeText is only set when one side is Success, so a change between two failure
             // statuses leaves LastStatusChange as it was.
-            if (l.IpStatus == IPStatus.Success)
+            if (newest.IpStatus == IPStatus.Success)
               LastChangeText = "Online seit";
-            else if (f.IpStatus == IPStatus.Success) LastChangeText = "OFF seit";
+            else if (previous.IpStatus == IPStatus.Success) LastChangeText = "OFF seit";
 
             preLastChangeResult = LastChangeResult;
-            LastChangeResult = l;
+            LastChangeResult = newest;
             // Duration of the state that just ended, e.g. last change at 10:00:00 and this one at
             // 10:05:00 gives 00:05:00.
-            TimeSpan diff = l.CheckTime - preLastChangeResult.CheckTime;
+            TimeSpan diff = newest.CheckTime - preLastChangeResult.CheckTime;
 
             OnPropertyChanged("Status");
             OnPropertyChanged("SuccessVisibility");
@@ -369,7 +369,7 @@ namespace Plong.Hosts
             // start stay silent even when they differ.
             if (LastResultCollection.Count > 3)
             {
-              if (l.IpStatus == IPStatus.Success)
+              if (newest.IpStatus == IPStatus.Success)
               {
                 SoundPlay.Play(SoundPlay.Snd.Good);
                 NotificationManager.Addmessage(VisibleName + " ON ",
@@ -379,7 +379,7 @@ namespace Plong.Hosts
                  Color.FromArgb(220, 0, 0x50, 0x78));
               }
 
-              if (f.IpStatus == IPStatus.Success)
+              if (previous.IpStatus == IPStatus.Success)
               {
                 SoundPlay.Play(SoundPlay.Snd.Bad);
                 NotificationManager.Addmessage(VisibleName + " OFF",
@@ -391,14 +391,14 @@ namespace Plong.Hosts
             }
           }
 
-          if (l.RoundtripTime != f.RoundtripTime)
+          if (newest.RoundtripTime != previous.RoundtripTime)
           {
             OnPropertyChanged("RoundtripTime");
             OnPropertyChanged("VisibleLatency");
           }
 
-          if (l.StatusBgBrush != f.StatusBgBrush) OnPropertyChanged("StatusBgBrush");
-          if (l.StatusFgBrush != f.StatusFgBrush) OnPropertyChanged("StatusFgBrush");
+          if (newest.StatusBgBrush != previous.StatusBgBrush) OnPropertyChanged("StatusBgBrush");
+          if (newest.StatusFgBrush != previous.StatusFgBrush) OnPropertyChanged("StatusFgBrush");
 
           OnPropertyChanged("VisibleToolTip");
           OnPropertyChanged("VisibleStatus");
@@ -478,7 +478,7 @@ namespace Plong.Hosts
           CheckStartTime = DateTime.MinValue;
 
           // The brush changes back 150 ms later on a pool thread, not on the calling thread.
-          ThreadPool.QueueUserWorkItem(Name =>
+          ThreadPool.QueueUserWorkItem(state =>
          {
            Thread.Sleep(150);
            IsCheckingBrush = Brushes.DarkGray;
@@ -527,7 +527,7 @@ namespace Plong.Hosts
 
     private void GetDNSAsync()
     {
-      ThreadPool.QueueUserWorkItem(Name =>
+      ThreadPool.QueueUserWorkItem(state =>
      {
        Thread.Sleep(50);
        try {

@@ -21,7 +21,7 @@ namespace Plong.Sound
         /// </summary>
         public static void Play(Snd snd)
         {
-            ThreadPool.QueueUserWorkItem(play =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 switch (snd)
                 {
