@@ -78,7 +78,7 @@ namespace Plong
                 {
                     return Convert.ToInt32(s);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return 0;
                 }
@@ -130,7 +130,7 @@ namespace Plong
                     // and leaves the previous path in place.
                     Result.ConfFilePath = ConfigFiles[e.AddedItems[0].ToString()];
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                 }
             }

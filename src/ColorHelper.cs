@@ -24,7 +24,7 @@ namespace Plong
             {
                 // Rounded per channel; for example 30 to 255 at 0.5 gives 142.5, which rounds to
                 // 142 (banker's rounding to even).
-                return (byte) (int) Math.Round(d1 + (d2 - d1)*fraction);
+                return (byte) Math.Round(d1 + (d2 - d1)*fraction);
             }
 
             /// <summary>

@@ -119,16 +119,16 @@ namespace Plong
                 // Values longer than the 255 character buffer are cut off by
                 // GetPrivateProfileString.
                 var sb = new StringBuilder(255);
-                var i = GetPrivateProfileString(section, key, "", sb, 255, path);
+                GetPrivateProfileString(section, key, "", sb, 255, path);
                 // The untrimmed text is cached, but the first return is trimmed, so later cached
                 // reads can differ by whitespace.
                 _cache[section][key] = sb.ToString();
                 return sb.ToString().Trim();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 var sb = new StringBuilder(255);
-                var i = GetPrivateProfileString(section, key, "", sb, 255, path);
+                GetPrivateProfileString(section, key, "", sb, 255, path);
                 return sb.ToString().Trim();
             }
         }
@@ -142,7 +142,7 @@ namespace Plong
             {
                 return Convert.ToInt64(IniReadValue(section, key));
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 return 0L;
             }

@@ -48,7 +48,7 @@ namespace Plong
                 {
                     return Convert.ToInt32(val);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     _ini["Notification"]["OnStatusChange"] = "90";
                     return 90;
@@ -69,7 +69,7 @@ namespace Plong
                 {
                     return Convert.ToInt32(val);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     _ini["Notification"]["OnInfo"] = "15";
                     return 15;
@@ -124,7 +124,7 @@ namespace Plong
                     _ini["Ansicht"]["Sort"] = HostsCollection.SortOrderType.Ip.ToString();
                     return HostsCollection.SortOrderType.Ip;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return HostsCollection.SortOrderType.Ip;
                 }
@@ -163,7 +163,7 @@ namespace Plong
 
                     return result;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     _ini["Ping"]["ThreadCount"] = 16.ToString();
                     return 16;
@@ -198,7 +198,7 @@ namespace Plong
 
                     return result;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     _ini["Ping"]["IntervalSeconds"] = 3.ToString();
                     return 3;
@@ -228,7 +228,7 @@ namespace Plong
                     }
                     return result;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return 1000;
                 }
@@ -260,7 +260,7 @@ namespace Plong
                     }
                     return result;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return 4;
                 }

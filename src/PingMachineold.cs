@@ -104,7 +104,7 @@ namespace Plong
                 {
                     if (queue.Contains(h)) return true;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
                 
@@ -134,7 +134,7 @@ namespace Plong
                 {
                     _q[prio].Enqueue(h);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             }
@@ -209,7 +209,7 @@ namespace Plong
                             _ping.Dispose();
                             _ping = null;
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                         }
                         
@@ -220,7 +220,7 @@ namespace Plong
                 {
                     MyPingThread.Start();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
               
@@ -270,7 +270,7 @@ namespace Plong
                                 {
                                     tcpClient.Close();
                                 }
-                                catch (Exception exception)
+                                catch (Exception)
                                 {
                                 }
                             }

@@ -99,7 +99,7 @@ namespace Plong.Hosts
                     // The threshold splits the scale: 0 to 50 ms goes blue to green, 50 to 100 ms
                     // green to yellow, then yellow to orange.
                     double thresholdms = 50.0;
-                    double t = Math.Min(RoundtripTime, 2.0 * thresholdms);
+                    double t;
                     if (RoundtripTime < thresholdms)
                     {
                         // Dividing by a double avoids integer truncation; 25 ms gives t = 0.5
