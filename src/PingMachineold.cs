@@ -280,7 +280,7 @@ namespace Plong
                     {
                         // These two socket error codes are recorded as TimeExceeded; any other
                         // socket error is recorded as port unreachable.
-                        if (ex.ErrorCode == 0x274c || ex.ErrorCode == 0x274d)
+                        if (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.ConnectionRefused)
                         {
                             h.LastResultCollection.Add(new HostsResult(IPStatus.TimeExceeded, 0));
                         }
